@@ -185,6 +185,9 @@ namespace MuddyScrapPileHighlight
             pilePositionsBuffer = swapPositions;
             pilePositionsBuffer.Clear();
 
+            // Reported before the fallback below, which would count whole piles as chunks.
+            ReportDiagnostics(firstRoot, rootsInRange, scanBuffer.Count);
+
             // Fall back to highlighting whole piles when no chunk was found.
             if (scanBuffer.Count == 0 && !config.OnlyChunks.Value)
             {
@@ -195,8 +198,6 @@ namespace MuddyScrapPileHighlight
                 }
             }
             rootsScratch.Clear();
-
-            ReportDiagnostics(firstRoot, rootsInRange, scanBuffer.Count);
 
             // Computed before the swap below, while chunks still holds the previous result.
             bool changed = !scanBuffer.SetEquals(chunks);
