@@ -1,10 +1,7 @@
 using System;
 using System.Collections.Generic;
-using Jotunn.Configs;
 using Jotunn.Entities;
-using Jotunn.Extensions;
 using Jotunn.Managers;
-using Jotunn.Utils;
 using UnityEngine;
 using BepInEx;
 using BepInEx.Configuration;
