@@ -372,7 +372,8 @@ namespace MuddyScrapPileHighlight
         /// </summary>
         private void DrawArrow(Vector2 point, Vector2 direction, Color color)
         {
-            float degrees = 90f - Mathf.Atan2(direction.y, direction.x) * Mathf.Rad2Deg;
+            // GUI y grows downward, so Atan2 already turns clockwise; +90 makes up 0 degrees.
+            float degrees = Mathf.Atan2(direction.y, direction.x) * Mathf.Rad2Deg + 90f;
 
             Color previous = GUI.color;
             Matrix4x4 matrix = GUI.matrix;

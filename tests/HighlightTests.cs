@@ -70,6 +70,28 @@ namespace MuddyScrapPileHighlight.Tests
         }
 
         [Fact]
+        public void With_Marker_on_a_chunk_below_or_right_of_the_view_gets_an_edge_arrow_pointing_to_it()
+        {
+            Host host = new Host("[Highlight]\nMarker = true\n");
+            Camera cam = new GameObject("Main Camera") { tag = "MainCamera" }.AddComponent<Camera>();
+            // The piece's mesh centre lies at (0, 0, 3), in front of the camera.
+            Host.Chunk(new Vector3(-0.5f, 0f, 2.5f));
+            host.Load();
+
+            cam.transform.position = new Vector3(0f, 50f, 0f);
+            host.Frames();
+            GUIDraw bottom = GUI.drawn.Find(draw => draw.text == "▲");
+            Assert.Equal(Screen.height - 36f, bottom.rect.y + bottom.rect.height / 2f, 1);
+            Assert.Equal(180f, bottom.rotation, 1);
+
+            cam.transform.position = new Vector3(-50f, 0f, 0f);
+            host.Frames();
+            GUIDraw right = GUI.drawn.Find(draw => draw.text == "▲");
+            Assert.Equal(Screen.width - 36f, right.rect.x + right.rect.width / 2f, 1);
+            Assert.Equal(90f, right.rotation, 1);
+        }
+
+        [Fact]
         public void With_Marker_off_nothing_is_drawn()
         {
             Host host = new Host();
