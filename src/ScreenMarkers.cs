@@ -190,6 +190,9 @@ namespace MuddyScrapPileHighlight
                 return fallbackCamera;
             }
 
+            // Dropped first, so a scan that finds no enabled camera returns null.
+            fallbackCamera = null;
+
             // Without a local player, ties are broken by distance to the world origin.
             Vector3 anchor = Player.m_localPlayer != null
                 ? Player.m_localPlayer.transform.position
