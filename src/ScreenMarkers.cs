@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using BepInEx.Logging;
 using UnityEngine;
-using Object = UnityEngine.Object;
 
 namespace MuddyScrapPileHighlight
 {
@@ -123,7 +122,7 @@ namespace MuddyScrapPileHighlight
                     string distance = $"{Vector3.Distance(origin, point):0} m";
 
                     // The view plane OnGUI uses has the origin top left, WorldToScreenPoint bottom left.
-                    var screen = new Vector2(screen3.x, Screen.height - screen3.y);
+                    Vector2 screen = new Vector2(screen3.x, Screen.height - screen3.y);
                     // A point behind the camera can still map to x and y inside the screen, so z
                     // has to be checked before the point is treated as visible.
                     bool inFront = screen3.z > 0f;
@@ -358,14 +357,14 @@ namespace MuddyScrapPileHighlight
                 return;
             }
 
-            Rect r = new Rect(point.x + size, point.y - size, 100f, size * 2f);
+            Rect label = new Rect(point.x + size, point.y - size, 100f, size * 2f);
             Color previous = GUI.color;
             // The black copy is drawn first, one pixel down and right, so the colored text lands
             // on top as a shadow.
             GUI.color = new Color(0f, 0f, 0f, 0.85f);
-            GUI.Label(new Rect(r.x + 1f, r.y + 1f, r.width, r.height), text, distanceStyle);
+            GUI.Label(new Rect(label.x + 1f, label.y + 1f, label.width, label.height), text, distanceStyle);
             GUI.color = color;
-            GUI.Label(r, text, distanceStyle);
+            GUI.Label(label, text, distanceStyle);
             // GUI.color is restored so later OnGUI drawing is not tinted.
             GUI.color = previous;
         }
