@@ -253,7 +253,7 @@ namespace MuddyScrapPileHighlight
             List<Area> areas = new List<Area>(32);
             foreach (Transform child in fragment.transform)
             {
-                if (child.name.StartsWith("MuddyScrapPileHighlight", System.StringComparison.Ordinal))
+                if (child.name.StartsWith(MuddyScrapPileHighlight.PluginName, System.StringComparison.Ordinal))
                 {
                     continue;
                 }

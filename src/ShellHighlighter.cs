@@ -16,7 +16,7 @@ namespace MuddyScrapPileHighlight
     internal class ShellHighlighter
     {
         /// <summary>ScreenMarkers skips children with this prefix, so it never marks a shell.</summary>
-        private const string ShellPrefix = "MuddyScrapPileHighlight";
+        private const string ShellPrefix = MuddyScrapPileHighlight.PluginName;
 
         /// <summary>Transparent and unlit, so the colour's alpha blends and darkness cannot dim it.</summary>
         private const string ShellShader = "Sprites/Default";
